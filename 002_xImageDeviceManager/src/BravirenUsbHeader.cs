@@ -280,7 +280,7 @@ namespace xImageDeviceManager
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SIReadMCSFile", SetLastError = true, CharSet = CharSet.Ansi)]
         [SuppressUnmanagedCodeSecurity]
-        private extern static int _SIReadMCSFile(IntPtr filename, IntPtr buffer, IntPtr count);
+        private extern static int _SIReadMCSFile(IntPtr filename, IntPtr buffer, ref int count);
 
         public static int SIReadMCSFile(string filename, out byte[] buffer, ref int count)
         {
@@ -288,9 +288,9 @@ namespace xImageDeviceManager
             // throw.
             buffer = new byte[count];
             return _SIReadMCSFile(
-                GCHandle.Alloc(Encoding.ASCII.GetBytes(filename), GCHandleType.Pinned).AddrOfPinnedObject(),
+                GCHandle.Alloc(Encoding.ASCII.GetBytes(filename + "\0"), GCHandleType.Pinned).AddrOfPinnedObject(),
                 GCHandle.Alloc(buffer, GCHandleType.Pinned).AddrOfPinnedObject(),
-                GCHandle.Alloc(count, GCHandleType.Pinned).AddrOfPinnedObject());
+                ref count);
         }
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SILoadXilinx", SetLastError = true, CharSet = CharSet.Ansi)]
@@ -371,14 +371,14 @@ namespace xImageDeviceManager
         /// <returns>An error code</returns>
         public static int SIDefectCorrection(CImageData ImageRet, CImageData ImageIn, string filename, bool Bin, byte TypeSensor)
         {
-            // Bin is marshaled as a 4-byte Win32 BOOL by default. The filename is sent as ASCII
-            // bytes, and characters outside ASCII become '?'.
+            // Bin is marshaled as a 4-byte Win32 BOOL by default. The filename is sent as
+            // NUL-terminated ASCII bytes, and characters outside ASCII become '?'.
             IntPtr ptrImageIn = ImageIn.ToCPlusPlusStructure();
             IntPtr ptrImageRet = ImageRet.ToCPlusPlusStructure();
             int ret = _SIDefectCorrection(
                 ptrImageRet,
                 ptrImageIn,
-                GCHandle.Alloc(Encoding.ASCII.GetBytes(filename), GCHandleType.Pinned).AddrOfPinnedObject(),
+                GCHandle.Alloc(Encoding.ASCII.GetBytes(filename + "\0"), GCHandleType.Pinned).AddrOfPinnedObject(),
                 Bin, TypeSensor);
 
             BravirenCImageData.DestroyCPlusPlusStruct(ptrImageIn);
@@ -573,9 +573,9 @@ namespace xImageDeviceManager
             {
                 unsafe
                 {
-                    int* classVars = (int*)cPlusPlusStruct.ToPointer();
-                    int* vtable = (int*)(*classVars);
-                    Marshal.FreeHGlobal((IntPtr)vtable);
+                    IntPtr* classVars = (IntPtr*)cPlusPlusStruct.ToPointer();
+                    IntPtr vtable = *classVars;
+                    Marshal.FreeHGlobal(vtable);
                     Marshal.FreeHGlobal((IntPtr)cPlusPlusStruct);
                 }
             }
@@ -721,13 +721,13 @@ namespace xImageDeviceManager
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SIReadStatus", SetLastError = true, CharSet = CharSet.Ansi)]
         [SuppressUnmanagedCodeSecurity]
-        private extern static int _SIReadStatus(IntPtr buffer, IntPtr count);
+        private extern static int _SIReadStatus(IntPtr buffer, ref int count);
 
         public static int SIReadStatus(byte[] buffer, ref int count)
         {
             return _SIReadStatus(
                 GCHandle.Alloc(buffer, GCHandleType.Pinned).AddrOfPinnedObject(),
-                GCHandle.Alloc(count, GCHandleType.Pinned).AddrOfPinnedObject());
+                ref count);
         }
 
         [DllImport("BravirenUSB.dll", SetLastError = true, CharSet = CharSet.Ansi)]
