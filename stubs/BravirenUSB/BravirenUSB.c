@@ -259,25 +259,22 @@ int SIReadMCSFile(const char *filename, unsigned char *buffer, int *count)
         return SI_ERROR_FILEOPEN;
     while (fgets(line, sizeof line, file)) {
         size_t length = strcspn(line, "\r\n");
-        int bytes[260], n, sum = 0;
+        int bytes[sizeof line / 2], n, i, sum = 0;
         if (length == 0)
             continue;
         if (line[0] != ':' || length < 11 || (length - 1) % 2)
             break;
         n = (int)(length - 1) / 2;
-        for (int i = 0; i < n; i++) {
-            if ((bytes[i] = hex_byte(line + 1 + 2 * i)) < 0)
-                break;
+        for (i = 0; i < n && (bytes[i] = hex_byte(line + 1 + 2 * i)) >= 0; i++)
             sum += bytes[i];
-        }
-        if ((sum & 0xff) != 0 || bytes[0] != n - 5)
+        if (i < n || (sum & 0xff) != 0 || bytes[0] != n - 5)
             break;
         if (bytes[3] == 1) {
             ret = SI_SUCCESS;
             break;
         }
         if (bytes[3] == 0)
-            for (int i = 0; i < bytes[0] && read < *count; i++)
+            for (i = 0; i < bytes[0] && read < *count; i++)
                 buffer[read++] = (unsigned char)bytes[4 + i];
         else if (bytes[3] != 2 && bytes[3] != 4)
             break;
