@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using xImageDeviceManager;
 using Xunit;
 using static xImageDeviceManager.BravirenUsbHeader;
 

@@ -1,5 +1,4 @@
 using System;
-using xImageDeviceManager;
 
 namespace xImageDeviceManager.Example
 {
