@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 using static xImageDeviceManager.BravirenUsbHeader;
 
@@ -28,6 +29,20 @@ namespace Tests
                 for (int x = 0; x < width; x++)
                     image.PutPixel(x, y, (ushort)pixel(x, y));
             return image;
+        }
+
+        // Makes an array on a thread of its own, drops it and collects twice, so that nothing but a
+        // GC handle that was left behind can keep it.
+        static bool Collected(Func<byte[]> make)
+        {
+            WeakReference weak = null;
+            var thread = new Thread(() => weak = new WeakReference(make()));
+            thread.Start();
+            thread.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            return !weak.IsAlive;
         }
 
         static string WriteFile(string name, string text)
@@ -78,6 +93,7 @@ namespace Tests
             Assert.Equal((int)SI_ERROR_CODE_T.SI_ERROR_HARDWARE, SICaptureDarkImage(out byte[] frame, 4, 4));
             Assert.Equal(Success, SIWritePowerCommand((byte)SI_POWER.SI_POWER_ON));
             Assert.Equal(Success, SICaptureDarkImage(out frame, 4, 4));
+            Assert.True(Collected(() => { SICaptureDarkImage(out byte[] dark, 4, 4); return dark; }));
         }
 
         [Fact]
@@ -106,6 +122,7 @@ namespace Tests
             Assert.Equal(Success, SIWaitForCcdStatus(new[] { (byte)SI_CAPTURE.EXPOSURE_STARTED }, 10));
             Assert.Equal(Success, SICaptureNormalImage(out byte[] frame, 6, 8));
             Assert.Equal(6 * 8 * 3 / 2, frame.Length);
+            Assert.True(Collected(() => { SICaptureNormalImage(out byte[] normal, 6, 8); return normal; }));
             byte[] status = new byte[1];
             Assert.Equal(Success, SIReadCcdStatus(status));
             Assert.Equal((byte)SI_CAPTURE.NORMAL_IMAGE_COMPLETED, status[0]);
@@ -181,6 +198,7 @@ namespace Tests
             Assert.Equal(2, image.ImageHeight);
             Assert.Equal(0, image.NumPixel);
             Assert.Equal(8, image.ImageByteCountPerLine);
+            Assert.True(Collected(() => new CImageData(new byte[2 * 8], 2, 4).ImageDataBytes));
         }
 
         [Fact]

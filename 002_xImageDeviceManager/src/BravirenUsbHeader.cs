@@ -220,7 +220,9 @@ namespace xImageDeviceManager
         {
             // The buffer is pinned so the native poll reads a fixed address for the whole call.
             GCHandle pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            return _SIWaitForCcdStatus(pinnedBuffer.AddrOfPinnedObject(), count);
+            int ret = _SIWaitForCcdStatus(pinnedBuffer.AddrOfPinnedObject(), count);
+            pinnedBuffer.Free();
+            return ret;
         }
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SICaptureNormalImage", SetLastError = true, CharSet = CharSet.Ansi)]
@@ -244,8 +246,9 @@ namespace xImageDeviceManager
             rawImage = new byte[byteCount];
             // rawImage is allocated and assigned before the call, so it is non-null even when the
             // capture returns an error code.
-            int ret = _SICaptureNormalImage(
-                GCHandle.Alloc(rawImage, GCHandleType.Pinned).AddrOfPinnedObject(), height, width);
+            GCHandle pinnedImage = GCHandle.Alloc(rawImage, GCHandleType.Pinned);
+            int ret = _SICaptureNormalImage(pinnedImage.AddrOfPinnedObject(), height, width);
+            pinnedImage.Free();
 
             return ret;
         }
@@ -269,8 +272,9 @@ namespace xImageDeviceManager
             // each pixel is 12 bits, so two pixels share three bytes
             int byteCount = (3 * pixelCount) / 2; // number of bytes
             rawImage = new byte[byteCount];
-            int ret = _SICaptureDarkImage(
-                GCHandle.Alloc(rawImage, GCHandleType.Pinned).AddrOfPinnedObject(), height, width);
+            GCHandle pinnedImage = GCHandle.Alloc(rawImage, GCHandleType.Pinned);
+            int ret = _SICaptureDarkImage(pinnedImage.AddrOfPinnedObject(), height, width);
+            pinnedImage.Free();
             return ret;
         }
 
@@ -287,10 +291,12 @@ namespace xImageDeviceManager
             // The buffer is sized from count on entry, and a negative count makes the allocation
             // throw.
             buffer = new byte[count];
-            return _SIReadMCSFile(
-                GCHandle.Alloc(Encoding.ASCII.GetBytes(filename + "\0"), GCHandleType.Pinned).AddrOfPinnedObject(),
-                GCHandle.Alloc(buffer, GCHandleType.Pinned).AddrOfPinnedObject(),
-                ref count);
+            GCHandle pinnedFilename = GCHandle.Alloc(Encoding.ASCII.GetBytes(filename + "\0"), GCHandleType.Pinned);
+            GCHandle pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            int ret = _SIReadMCSFile(pinnedFilename.AddrOfPinnedObject(), pinnedBuffer.AddrOfPinnedObject(), ref count);
+            pinnedFilename.Free();
+            pinnedBuffer.Free();
+            return ret;
         }
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SILoadXilinx", SetLastError = true, CharSet = CharSet.Ansi)]
@@ -300,8 +306,10 @@ namespace xImageDeviceManager
         public static int SILoadXilinx(byte[] buffer)
         {
             // The whole array is sent, and its Length is the count given to the library.
-            return _SILoadXilinx(
-                GCHandle.Alloc(buffer, GCHandleType.Pinned).AddrOfPinnedObject(), buffer.Length);
+            GCHandle pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            int ret = _SILoadXilinx(pinnedBuffer.AddrOfPinnedObject(), buffer.Length);
+            pinnedBuffer.Free();
+            return ret;
         }
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SIErrorMessage", SetLastError = true, CharSet = CharSet.Ansi)]
@@ -324,8 +332,10 @@ namespace xImageDeviceManager
         public static int SIWriteCommand(byte[] buffer, int count)
         {
             // count is passed as given and is not checked against buffer.Length.
-            return _SIWriteCommand(
-                GCHandle.Alloc(buffer, GCHandleType.Pinned).AddrOfPinnedObject(), count);
+            GCHandle pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            int ret = _SIWriteCommand(pinnedBuffer.AddrOfPinnedObject(), count);
+            pinnedBuffer.Free();
+            return ret;
         }
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SIOffsetCorrection", SetLastError = true, CharSet = CharSet.Ansi)]
@@ -349,6 +359,11 @@ namespace xImageDeviceManager
             // SIHistogramStretchAndScale, ImageRet's managed fields are not refreshed from the
             // native structure.
             int ret = _SIOffsetCorrection(ptrRet, ptrNormal, ptrDark);
+            // The images stay reachable until the call returns, so their finalizers cannot unpin
+            // the buffers that the native structures point to.
+            GC.KeepAlive(ImageRet);
+            GC.KeepAlive(ImageNormal);
+            GC.KeepAlive(ImageDark);
             BravirenCImageData.DestroyCPlusPlusStruct(ptrRet);
             BravirenCImageData.DestroyCPlusPlusStruct(ptrNormal);
             BravirenCImageData.DestroyCPlusPlusStruct(ptrDark);
@@ -375,11 +390,15 @@ namespace xImageDeviceManager
             // NUL-terminated ASCII bytes, and characters outside ASCII become '?'.
             IntPtr ptrImageIn = ImageIn.ToCPlusPlusStructure();
             IntPtr ptrImageRet = ImageRet.ToCPlusPlusStructure();
+            GCHandle pinnedFilename = GCHandle.Alloc(Encoding.ASCII.GetBytes(filename + "\0"), GCHandleType.Pinned);
             int ret = _SIDefectCorrection(
                 ptrImageRet,
                 ptrImageIn,
-                GCHandle.Alloc(Encoding.ASCII.GetBytes(filename + "\0"), GCHandleType.Pinned).AddrOfPinnedObject(),
+                pinnedFilename.AddrOfPinnedObject(),
                 Bin, TypeSensor);
+            pinnedFilename.Free();
+            GC.KeepAlive(ImageIn);
+            GC.KeepAlive(ImageRet);
 
             BravirenCImageData.DestroyCPlusPlusStruct(ptrImageIn);
             BravirenCImageData.DestroyCPlusPlusStruct(ptrImageRet);
@@ -585,14 +604,16 @@ namespace xImageDeviceManager
         public class CImageData : BravirenCImageData
         {
             public byte[] ImageDataBytes;
+            private GCHandle pinnedBuffer;
             private static System.Drawing.Imaging.ColorPalette grayScalePalette;
             public CImageData(byte[] buffer, int height, int width)
                 : base(height, width)
             {
-                // The buffer is pinned so the address in ImageData stays fixed. Native code writes
-                // through that address, while GetPixel and PutPixel work on the same array through
-                // ImageDataBytes.
-                ImageData = GCHandle.Alloc(buffer, GCHandleType.Pinned).AddrOfPinnedObject();
+                // The buffer is pinned so the address in ImageData stays fixed while this object
+                // lives; the finalizer unpins it. Native code writes through that address, while
+                // GetPixel and PutPixel work on the same array through ImageDataBytes.
+                pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+                ImageData = pinnedBuffer.AddrOfPinnedObject();
                 // Each line holds 1.5 bytes per pixel, rounded up. Example: width 1024 gives 1536
                 // bytes per line, and with height 1000 ImageByteCount is 1,536,000. That is the
                 // same size SICaptureNormalImage allocates for such a frame.
@@ -604,6 +625,11 @@ namespace xImageDeviceManager
                 {
                     grayScalePalette = GetGreyScalePalette();
                 }
+            }
+
+            ~CImageData()
+            {
+                pinnedBuffer.Free();
             }
 
             public override void PutPixel(int x, int y, ushort pixel)
@@ -715,8 +741,10 @@ namespace xImageDeviceManager
 
         public static int SIReadCcdStatus(byte[] reg) 
         {
-            return _SIReadCcdStatus(
-                GCHandle.Alloc(reg, GCHandleType.Pinned).AddrOfPinnedObject()); ;
+            GCHandle pinnedReg = GCHandle.Alloc(reg, GCHandleType.Pinned);
+            int ret = _SIReadCcdStatus(pinnedReg.AddrOfPinnedObject());
+            pinnedReg.Free();
+            return ret;
         }
 
         [DllImport("BravirenUSB.dll", EntryPoint = "SIReadStatus", SetLastError = true, CharSet = CharSet.Ansi)]
@@ -725,9 +753,10 @@ namespace xImageDeviceManager
 
         public static int SIReadStatus(byte[] buffer, ref int count)
         {
-            return _SIReadStatus(
-                GCHandle.Alloc(buffer, GCHandleType.Pinned).AddrOfPinnedObject(),
-                ref count);
+            GCHandle pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            int ret = _SIReadStatus(pinnedBuffer.AddrOfPinnedObject(), ref count);
+            pinnedBuffer.Free();
+            return ret;
         }
 
         [DllImport("BravirenUSB.dll", SetLastError = true, CharSet = CharSet.Ansi)]
