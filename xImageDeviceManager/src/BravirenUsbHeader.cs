@@ -318,10 +318,9 @@ namespace xImageDeviceManager
 
         public static string SIErrorMessage(int error_code)
         {
-            IntPtr err_msgPtr = _SIErrorMessage(error_code);
             // PtrToStringAnsi copies the native text into a managed string and returns null for a
             // zero pointer. The native string is not released here.
-            return Marshal.PtrToStringAnsi(err_msgPtr);
+            return Marshal.PtrToStringAnsi(_SIErrorMessage(error_code));
         }
 
 
@@ -509,11 +508,10 @@ namespace xImageDeviceManager
                     // create the pointer to the member methods of the class
                     // which we'll destroy when the structure is destroyed
                     IntPtr classMethods = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * 3);
-                    byte* methodBuffer = (byte*)((IntPtr)classMethods).ToPointer();
+                    byte* methodBuffer = (byte*)classMethods.ToPointer();
                     // Table slot 0 stays zero, and PutPixel and GetPixel follow in slots 1 and 2.
                     // The order of the three slots must stay as written.
-                    IntPtr[] vtable = { IntPtr.Zero };
-                    Marshal.Copy(vtable, 0, (IntPtr)(methodBuffer), 1);
+                    Marshal.Copy(new IntPtr[] { IntPtr.Zero }, 0, (IntPtr)(methodBuffer), 1);
                     methodBuffer += Marshal.SizeOf(typeof(IntPtr)); // next member
                     IntPtr putPixelPtr = Marshal.GetFunctionPointerForDelegate(ppd);
                     Marshal.Copy(new IntPtr[] { putPixelPtr }, 0, (IntPtr)(methodBuffer), 1);
@@ -595,7 +593,7 @@ namespace xImageDeviceManager
                     IntPtr* classVars = (IntPtr*)cPlusPlusStruct.ToPointer();
                     IntPtr vtable = *classVars;
                     Marshal.FreeHGlobal(vtable);
-                    Marshal.FreeHGlobal((IntPtr)cPlusPlusStruct);
+                    Marshal.FreeHGlobal(cPlusPlusStruct);
                 }
             }
         }
@@ -647,7 +645,7 @@ namespace xImageDeviceManager
                         // bits 0-7 in the third byte. The high nibble of the middle byte is kept
                         // for the even neighbour. Example: 0x123 gives low nibble 0x1 and third
                         // byte 0x23. Bits above 11 are dropped.
-                        ImageDataBytes[byteIndex + 1] = (byte)(ImageDataBytes[byteIndex + 1] - ImageDataBytes[byteIndex + 1] % 16 | (byte)((pixel / 256) % 16));
+                        ImageDataBytes[byteIndex + 1] = (byte)(ImageDataBytes[byteIndex + 1] - ImageDataBytes[byteIndex + 1] % 16 | (pixel / 256) % 16);
                         ImageDataBytes[byteIndex + 2] = (byte)((pixel) % 256);
                     }
                     else
