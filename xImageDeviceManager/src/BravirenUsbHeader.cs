@@ -703,7 +703,7 @@ namespace xImageDeviceManager
                 // The stretch to 8 bits runs on this image before any pixel is read. Any nonzero
                 // code aborts with the library's message text.
                 int ret = BravirenUsbHeader.SIHistogramStretchAndScale(this, 12, 8, 1);
-                if (ret != 0) // check for errors
+                if (ret != (int)SI_ERROR_CODE_T.SI_SUCCESS) // check for errors
                 {
                     throw new Exception("Failed to perform histogram stretch and scale: " + SIErrorMessage(ret));
                 }
