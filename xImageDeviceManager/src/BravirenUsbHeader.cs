@@ -480,16 +480,16 @@ namespace xImageDeviceManager
             /// function pointer from GetFunctionPointerForDelegate is valid only while its delegate
             /// has not been collected.
             /// </summary>
-            PutPixelDelegate ppd;
-            GetPixelDelegate gpd;
+            PutPixelDelegate putPixelDelegate;
+            GetPixelDelegate getPixelDelegate;
 
             public BravirenCImageData(int height, int width)
                 : base(height, width)
             {
                 // These bind to the virtual methods, so a CImageData instance puts its own
                 // packed-pixel overrides into the method table.
-                ppd = new PutPixelDelegate(PutPixel);
-                gpd = new GetPixelDelegate(GetPixel);
+                putPixelDelegate = new PutPixelDelegate(PutPixel);
+                getPixelDelegate = new GetPixelDelegate(GetPixel);
             }
 
             /// <summary>
@@ -513,10 +513,10 @@ namespace xImageDeviceManager
                     // The order of the three slots must stay as written.
                     Marshal.Copy(new IntPtr[] { IntPtr.Zero }, 0, (IntPtr)(methodBuffer), 1);
                     methodBuffer += Marshal.SizeOf(typeof(IntPtr)); // next member
-                    IntPtr putPixelPtr = Marshal.GetFunctionPointerForDelegate(ppd);
+                    IntPtr putPixelPtr = Marshal.GetFunctionPointerForDelegate(putPixelDelegate);
                     Marshal.Copy(new IntPtr[] { putPixelPtr }, 0, (IntPtr)(methodBuffer), 1);
                     methodBuffer += Marshal.SizeOf(putPixelPtr); // next member
-                    IntPtr getPixelPtr = Marshal.GetFunctionPointerForDelegate(gpd);
+                    IntPtr getPixelPtr = Marshal.GetFunctionPointerForDelegate(getPixelDelegate);
                     Marshal.Copy(new IntPtr[] { getPixelPtr }, 0, (IntPtr)(methodBuffer), 1);
                     methodBuffer += Marshal.SizeOf(getPixelPtr); // next member
                     // now copy the pointer to the methods we created to our original structure
